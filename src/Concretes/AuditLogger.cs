@@ -360,11 +360,10 @@ namespace ApexZDriver.v200.Concretes
                 return;
             }
             
-            // Schedules at most one background capture, and only once the last snapshot was used
-            // and 1 s has passed since the newest entry. The task checks every 1 s, up to 10
-            // times, and captures once 1 s has passed since the newest entry, so a burst of edits
-            // shares one before-snapshot. On an empty log the lifted comparison with null is false
-            // and nothing is captured.
+            // Schedules at most one background capture, and only once 1 s has passed since the
+            // newest entry. The task checks every 1 s, up to 10 times, and captures once 1 s has
+            // passed since the newest entry, so a burst of edits shares one before-snapshot. On an
+            // empty log the lifted comparison with null is false and nothing is captured.
             if (IsTimeForNewSnapshot())
             {
                 isCurrentlyTakingSnapshot = true;
@@ -665,8 +664,7 @@ namespace ApexZDriver.v200.Concretes
 
         private bool IsTimeForNewSnapshot()
         {
-            return CurrentDataSnapshot == null
-                && !isCurrentlyTakingSnapshot
+            return !isCurrentlyTakingSnapshot
                 && (AuditLogEntries == null || !AuditLogEntries.Any() || DateTime.UtcNow > AuditLogEntries.Last().CreatedOn + timeBetweenSnapshots);
         }
 

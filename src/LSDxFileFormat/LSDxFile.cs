@@ -101,11 +101,9 @@ namespace ApexZDriver.v200.LSDxFileFormat
 
                                           while (!fileStream.EndOfStream)
                                           {
-                                              var line = ReadLine(fileStream.ReadLine());
-
                                               try
                                               {
-                                                  var audit = JsonConvert.DeserializeObject<AuditTrail>(line);
+                                                  var audit = JsonConvert.DeserializeObject<AuditTrail>(ReadLine(fileStream.ReadLine()));
                                                   AuditTrails.Add(audit);
                                                   progressReport.GoodRecords++;
                                               }

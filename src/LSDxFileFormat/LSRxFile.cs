@@ -72,6 +72,7 @@ namespace ApexZDriver.v200.LSDxFileFormat
                                                                  ModelName = FileHeader?.Calibration?.InstrumentParam?.Model,
                                                                  SerialNumber = FileHeader?.Calibration?.InstrumentParam?.SerialNumber.ToString(CultureInfo.InvariantCulture),
                                                                  ExpectedRecords = (FileHeader?.TotalRecords ?? 0) + (FileHeader?.TotalAuditTrails ?? 0),
+                                                                 GoodRecords = Samples.Count,
                                                                  FirmwareVersion = FileHeader?.Firmware
                                                              });
 
