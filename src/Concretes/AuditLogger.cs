@@ -439,7 +439,7 @@ namespace ApexZDriver.v200.Concretes
             }
 
             AuditLogEntries.Add(auditLogEntry);
-            // Marks the snapshot as used so the next one can be scheduled.
+            // Marks the snapshot as used.
             CurrentDataSnapshot = null;
         }
 
