@@ -20,11 +20,13 @@ namespace ApexZDriver.v200.Tests
 
         private int snapshotsTaken;
 
-        private AuditLogger LogCalibration() => new AuditLogger(calibration, () =>
+        private object Snapshot()
         {
             snapshotsTaken++;
             return JsonConvert.SerializeObject(calibration);
-        });
+        }
+
+        private AuditLogger LogCalibration() => new AuditLogger(calibration, Snapshot);
 
         /// <summary>
         /// Moves to the entry and puts its snapshot in place, as a caller does.
@@ -33,7 +35,7 @@ namespace ApexZDriver.v200.Tests
         {
             logger.CurrentLogIndex = entry;
             calibration = JsonConvert.DeserializeObject<Calibration>((string)entry.DataSnapshotBefore);
-            logger.SetLoggingTarget(calibration, () => JsonConvert.SerializeObject(calibration));
+            logger.SetLoggingTarget(calibration, Snapshot);
         }
 
         [Fact]

@@ -1,10 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using ApexZDriver.v200.Concretes;
 using ApexZDriver.v200.LSDxFileFormat;
 using Newtonsoft.Json;
 using Xunit;
