@@ -28,7 +28,7 @@ namespace ApexZDriver.v200.Example
                     : extension == ".lsrx" ? (IDataFile)new LSRxFile(new StreamReader(path))
                     : null;
                 var reporter = new Reporter();
-                if (file == null || !await file.ParseFile(reporter) || file.FileHeader == null)
+                if (file == null || !await file.ParseFile(reporter))
                 {
                     Console.WriteLine($"{path}: not a readable LSD, LSDx or LSRx file");
                     continue;

@@ -18,6 +18,12 @@ namespace ApexZDriver.v200.Tests
             FlowParam = new FlowParam { FlowRate = 1 }
         };
 
+        private class Node
+        {
+            public Node Child { get; set; }
+            public Node Parent { get; set; }
+        }
+
         private int snapshotsTaken;
 
         private object Snapshot()
@@ -52,6 +58,10 @@ namespace ApexZDriver.v200.Tests
             Assert.Same(calibration, entry.Parent);
             Assert.Equal(before, entry.DataSnapshotBefore);
             Assert.False(entry.IsCollectionModified);
+
+            var root = new Node();
+            root.Child = new Node { Parent = root };
+            Assert.True(new AuditLogger(root, Snapshot).IsLoggingEnabledOnChild(root.Child));
         }
 
         [Fact]
@@ -146,6 +156,10 @@ namespace ApexZDriver.v200.Tests
 
             logger = LogCalibration();
             calibration.FlowParam = new FlowParam { FlowRate = 1 };
+            Assert.Empty(logger.AuditLogEntries);
+
+            logger = new AuditLogger(null, Snapshot);
+            calibration.FlowParam.FlowRate = 2;
             Assert.Empty(logger.AuditLogEntries);
         }
     }

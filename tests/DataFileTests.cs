@@ -164,6 +164,7 @@ namespace ApexZDriver.v200.Tests
             Assert.Equal("Weekly", (string)file.Report["title"]);
             Assert.Equal("Lab", file.Samples.Single().location.name);
             Assert.Equal(("ModelX", "1234", 1, 1), (reporter.Last.ModelName, reporter.Last.SerialNumber, reporter.Last.ExpectedRecords, reporter.Last.GoodRecords));
+            Assert.False(await new LSRxFile(Lines(Header(2.001m, 1, 0), Line(new { channelData = new[] { Sample } }))).ParseFile());
         }
     }
 }

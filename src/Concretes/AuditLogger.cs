@@ -146,7 +146,10 @@ namespace ApexZDriver.v200.Concretes
             this.getDataSnapshotFunc = getDataSnapshotFunc;
             collectionObjectToPropertyName = new Dictionary<object, string>();
             childObjectsToParent = new Dictionary<object, object>();
-            EnableLoggingOnChildren(target, null);
+            if (target != null)
+            {
+                EnableLoggingOnChildren(target, null);
+            }
         }
         private void EnableLoggingOnChildren(object child, object parent)
         {
@@ -165,7 +168,7 @@ namespace ApexZDriver.v200.Concretes
                     // R→A→B→C, C has depth 4, and a request under R gives 2, so C moves under R.
                     var currentHierarchyDepth = GetParentHierarchyDepth(child);
                     var requestedHierarchyDepth = GetParentHierarchyDepth(parent, 1);
-                    if (requestedHierarchyDepth < currentHierarchyDepth || !IsObjectInstrumentConcrete(childObjectsToParent[child]))
+                    if (requestedHierarchyDepth < currentHierarchyDepth || childObjectsToParent[child] != null && !IsObjectInstrumentConcrete(childObjectsToParent[child]))
                     {
                         childObjectsToParent[child] = parent;
                     }

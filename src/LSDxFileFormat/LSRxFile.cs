@@ -54,9 +54,9 @@ namespace ApexZDriver.v200.LSDxFileFormat
                                   {
                                       try
                                       {
-                                          if (FileHeader == null)
+                                          if (FileHeader == null && ParseHeader() == null)
                                           {
-                                              ParseHeader();
+                                              return false;
                                           }
 
                                           // Read in Report
