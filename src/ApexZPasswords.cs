@@ -77,9 +77,9 @@ namespace ApexZDriver.v200
                 throw new Exception("Value is required to create a hash.");
             }
 
-            using (var pbkdf2 = new HMACSHA1(Encoding.UTF8.GetBytes(salt)))
+            using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes(salt)))
             {
-                return ByteToHex(pbkdf2.ComputeHash(Encoding.UTF8.GetBytes(password)));
+                return ByteToHex(hmac.ComputeHash(Encoding.UTF8.GetBytes(password)));
             }
         }
 
