@@ -119,8 +119,8 @@ namespace ApexZDriver.v200.Concretes
 
         public void OnPropertyChanged()
         {
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsUndoAvailable)));
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsRedoAvailable)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsUndoAvailable)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsRedoAvailable)));
         }
 
         /// <summary>
@@ -235,9 +235,9 @@ namespace ApexZDriver.v200.Concretes
         /// </summary>
         public AuditLogEntry GetPreviousDataSnapshot(bool isReadOnly = false)
         {
-            var currentLogIndex = CurrentLogIndex?.DataSnapshotBefore;
+            var currentSnapshot = CurrentLogIndex?.DataSnapshotBefore;
             var firstDataSnapshot = AuditLogEntries?.FirstOrDefault(auditLogEntry => auditLogEntry.DataSnapshotBefore != null)?.DataSnapshotBefore;
-            if (currentLogIndex == firstDataSnapshot)
+            if (currentSnapshot == firstDataSnapshot)
             {
                 return null;
             }
@@ -324,7 +324,7 @@ namespace ApexZDriver.v200.Concretes
 
             // Computed up front, but child hooking and snapshot scheduling below still run for
             // ignored changes.
-            var shouldIgnoreChangeOnParentBecauseOfDeletion =
+            var shouldIgnoreChange =
                     propertyTypesToIgnore.Contains(before?.GetType()) ||
                     propertyTypesToIgnore.Contains(after?.GetType()) ||
                     propertyNamesToIgnore.Contains(propertyName) ||
@@ -376,8 +376,7 @@ namespace ApexZDriver.v200.Concretes
                     while (waitCount++ < 10)
                     {
                         Task.Delay(timeBetweenSnapshots).Wait();
-                        var now = DateTime.UtcNow;
-                        if (now > AuditLogEntries?.LastOrDefault()?.CreatedOn + timeBetweenSnapshots)
+                        if (DateTime.UtcNow > AuditLogEntries?.LastOrDefault()?.CreatedOn + timeBetweenSnapshots)
                         {
                             CurrentDataSnapshot = getDataSnapshotFunc();
                             break;
@@ -388,7 +387,7 @@ namespace ApexZDriver.v200.Concretes
                 });
             }
 
-            if (shouldIgnoreChangeOnParentBecauseOfDeletion)
+            if (shouldIgnoreChange)
             {
                 return;
             }
@@ -467,7 +466,7 @@ namespace ApexZDriver.v200.Concretes
             var collectionItemIdentifier = GetIdentifier(new AuditLogPropertyChange { Target = target });
             // Falls back to the collection's ToString when no owning property name was recorded.
             var propertyName = collectionObjectToPropertyName.ContainsKey(sender) ? collectionObjectToPropertyName[sender] : sender.ToString();
-            var shouldIgnoreChangeOnParentBecauseOfDeletion = 
+            var shouldIgnoreChange = 
                 propertyCollectionNamesToIgnore.Contains(propertyName)
                 || (propertyCollectionNamesToIgnoreDueToDeletion.Contains(propertyName)
                     && e.Action == NotifyCollectionChangedAction.Replace
@@ -481,7 +480,7 @@ namespace ApexZDriver.v200.Concretes
             // LocationsViewModel.
             if (!IsObjectInstrumentConcrete(target))
             {
-                shouldIgnoreChangeOnParentBecauseOfDeletion =
+                shouldIgnoreChange =
                     !((e.OldItems == null && e.NewItems != null || e.OldItems != null && e.NewItems == null)
                     && (e.OldItems ?? e.NewItems).Count == 1
                     && (childObjectsToParent[target] == null || target.GetType().Name == "LocationsViewModel"));
@@ -496,8 +495,7 @@ namespace ApexZDriver.v200.Concretes
                     while (waitCount++ < 10)
                     {
                         Task.Delay(timeBetweenSnapshots).Wait();
-                        var now = DateTime.UtcNow;
-                        if (now > AuditLogEntries?.LastOrDefault()?.CreatedOn + timeBetweenSnapshots)
+                        if (DateTime.UtcNow > AuditLogEntries?.LastOrDefault()?.CreatedOn + timeBetweenSnapshots)
                         {
                             CurrentDataSnapshot = getDataSnapshotFunc();
                             break;
@@ -508,7 +506,7 @@ namespace ApexZDriver.v200.Concretes
                 });
             }
 
-            if (shouldIgnoreChangeOnParentBecauseOfDeletion)
+            if (shouldIgnoreChange)
             {
                 return;
             }
