@@ -46,7 +46,7 @@ namespace ApexZDriver.v200.LSDxFileFormat
                          };            
 
             // Validate file header
-            var checksumFromFile = lsdFileBytes[93];
+            var checksumFromFile = lsdFileBytes[HeaderByteLength - 1];
             byte checksumFromData = 0;
             for (var i = 0; i < HeaderByteLength - 1; i++)
             {
@@ -220,7 +220,7 @@ namespace ApexZDriver.v200.LSDxFileFormat
                                                   short iByteEnable = lsdFileBytes[byteIndex++];
                                                   short iByteAnalogEnable = lsdFileBytes[byteIndex++];
 
-                                                  //Extract Particle channel validity and valuesss
+                                                  //Extract Particle channel validity and values
                                                   for (var channel = 0; channel < MaxParticleChannels; channel++)
                                                   {
                                                       var validityFlag = (iByteEnable & 1) == 1;
