@@ -146,7 +146,7 @@ namespace ApexZDriver.v200.LSDxFileFormat
 
         public static string CalculateCheckSum(string data)
         {
-            return ToHex(BitConverter.GetBytes(data.Cast<char>().Aggregate(0, (current, b) => current + (byte)b)).Reverse().ToArray())
+            return ToHex(BitConverter.GetBytes(data.Aggregate(0, (current, b) => current + (byte)b)).Reverse().ToArray())
                 .ToLower();
         }
 

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using ApexZDriver.v200.Concretes;
+using ApexZDriver.v200.Concretes.DataDownload;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -32,7 +33,7 @@ namespace ApexZDriver.v200.LSDxFileFormat
         {
             try
             {
-                var fileHeader = JsonConvert.DeserializeObject<ApexZDriver.v200.Concretes.DataDownload.LSDFileHeader>(ReadLine(fileStream.ReadLine()));
+                var fileHeader = JsonConvert.DeserializeObject<LSDFileHeader>(ReadLine(fileStream.ReadLine()));
 
                 if (fileHeader.Version > LSRxFileVersionSupported)
                 {
@@ -103,7 +104,7 @@ namespace ApexZDriver.v200.LSDxFileFormat
 
         public static string CalculateCheckSum(string data)
         {
-            return ToHex(BitConverter.GetBytes(data.Cast<char>().Aggregate(0, (current, b) => current + (byte)b)).Reverse().ToArray())
+            return ToHex(BitConverter.GetBytes(data.Aggregate(0, (current, b) => current + (byte)b)).Reverse().ToArray())
                 .ToLower();
         }
 
