@@ -94,7 +94,7 @@ namespace ApexZDriver.v200.Concretes
         /// Clears out all log entries and resets the logger to use the given target and data snapshot function.
         /// </summary>
         /// <param name="target">An object that will have all properties checked for change. A value of null will prevent change monitoring from logging.</param>
-        /// <param name="getDataSnapshotFunc">When called from the base class implementation of IRevertableChangeTracking.IsChanged, this function will be called to provide data snapshots to store.
+        /// <param name="getDataSnapshotFunc">When called from the base class implementation of IRevertibleChangeTracking.IsChanged, this function will be called to provide data snapshots to store.
         /// NOTE: This function must be assigned before changes will be monitored! Changes to assignment will occur, though only the most recent function will be used to create data snapshots.
         /// </param>
         public void ResetLogger(object target, Func<object> getDataSnapshotFunc)
@@ -138,7 +138,7 @@ namespace ApexZDriver.v200.Concretes
         /// Sets which object will have all of its properties hooked into for logging. The given object and all of its property values will be considered. If setting for the first time, use of ResetLogger is preferred.
         /// </summary>
         /// <param name="target">An object that will have all properties checked for change. A value of null will prevent change monitoring from logging.</param>
-        /// <param name="getDataSnapshotFunc">When called from the base class implementation of IRevertableChangeTracking.IsChanged, this function will be called to provide data snapshots to store.
+        /// <param name="getDataSnapshotFunc">When called from the base class implementation of IRevertibleChangeTracking.IsChanged, this function will be called to provide data snapshots to store.
         /// NOTE: This function must be assigned before changes will be monitored! Changes to assignment will occur, though only the most recent function will be used to create data snapshots.
         /// </param>
         public void SetLoggingTarget(object target, Func<object> getDataSnapshotFunc)
